@@ -21,6 +21,9 @@ namespace BlackIce_14_Cleanup
         private static extern int StartUninstall2_ENT(string PRINTER_NAME, string DRIVER_NAME, string PROCESSOR_NAME, string MONITOR_NAME, bool SILENT);
 
 
+        // The system folder; SYSTEM_DIRECTORY points it elsewhere where Windows has none.
+        static readonly string SystemDirectory = Environment.GetEnvironmentVariable("SYSTEM_DIRECTORY") ?? Environment.SystemDirectory;
+
         [STAThread]
         static void Main(string[] args)
         {
@@ -95,7 +98,7 @@ namespace BlackIce_14_Cleanup
         /// </summary>
         static void CleanupFiles()
         {
-            DirectoryInfo dir = new DirectoryInfo(Environment.SystemDirectory);
+            DirectoryInfo dir = new DirectoryInfo(SystemDirectory);
 
             foreach (var fi in dir.EnumerateFiles("BuEApp*.exe"))
             {
@@ -112,7 +115,7 @@ namespace BlackIce_14_Cleanup
 
 
             // x64 Cleanup
-            dir = new DirectoryInfo(Environment.SystemDirectory + @"\spool\drivers\x64");
+            dir = new DirectoryInfo(SystemDirectory + @"\spool\drivers\x64");
             foreach (var fi in dir.EnumerateFiles("BuEDRV*.dll"))
             {
                 fi.Delete();
@@ -136,7 +139,7 @@ namespace BlackIce_14_Cleanup
             }
 
 
-            dir = new DirectoryInfo(Environment.SystemDirectory + @"\spool\drivers\x64\3");
+            dir = new DirectoryInfo(SystemDirectory + @"\spool\drivers\x64\3");
             foreach (var fi in dir.EnumerateFiles("BuEDRV*.dll"))
             {
                 fi.Delete();
@@ -156,16 +159,16 @@ namespace BlackIce_14_Cleanup
 
 
             // These files are not removed by the uninstall process since their location data is misplaced
-            File.Delete(Environment.SystemDirectory + @"\BiImgUser.dll");
-            File.Delete(Environment.SystemDirectory + @"\Jpeg32.dll");
-            File.Delete(Environment.SystemDirectory + @"\Tiff32.dll");
+            File.Delete(SystemDirectory + @"\BiImgUser.dll");
+            File.Delete(SystemDirectory + @"\Jpeg32.dll");
+            File.Delete(SystemDirectory + @"\Tiff32.dll");
 
 
-            File.Delete(Environment.SystemDirectory + @"\spool\drivers\x64\Jpeg32.dll");
-            File.Delete(Environment.SystemDirectory + @"\spool\drivers\x64\Tiff32.dll");
+            File.Delete(SystemDirectory + @"\spool\drivers\x64\Jpeg32.dll");
+            File.Delete(SystemDirectory + @"\spool\drivers\x64\Tiff32.dll");
 
-            File.Delete(Environment.SystemDirectory + @"\spool\drivers\x64\3\Jpeg32.dll");
-            File.Delete(Environment.SystemDirectory + @"\spool\drivers\x64\3\Tiff32.dll");
+            File.Delete(SystemDirectory + @"\spool\drivers\x64\3\Jpeg32.dll");
+            File.Delete(SystemDirectory + @"\spool\drivers\x64\3\Tiff32.dll");
         }
 
         public static void WriteResourceToFile(Assembly targetAssembly, string resourceName, string filepath)
