@@ -92,9 +92,8 @@ namespace BlackIce_14_Cleanup
 
 
         /// <summary>
-        /// Runs whatever the uninstall returned. EnumerateFiles throws DirectoryNotFoundException
-        /// when a spool folder is absent, for example on a 32-bit system without x64. That aborts
-        /// the remaining deletes and the result message.
+        /// Runs whatever the uninstall returned. A spool folder that is absent, for example on a
+        /// 32-bit system without x64, is skipped.
         /// </summary>
         static void CleanupFiles()
         {
@@ -106,7 +105,14 @@ namespace BlackIce_14_Cleanup
             }
             foreach (var fi in dir.EnumerateFiles("BuEMon*.dll"))
             {
-                fi.Delete();
+                // When the uninstall failed the spooler still has the monitor loaded, and it can't be deleted.
+                try
+                {
+                    fi.Delete();
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
             }
             foreach (var fi in dir.EnumerateFiles("BuERes*.dll"))
             {
@@ -116,45 +122,51 @@ namespace BlackIce_14_Cleanup
 
             // x64 Cleanup
             dir = new DirectoryInfo(SystemDirectory + @"\spool\drivers\x64");
-            foreach (var fi in dir.EnumerateFiles("BuEDRV*.dll"))
+            if (dir.Exists)
             {
-                fi.Delete();
-            }
-            foreach (var fi in dir.EnumerateFiles("BuEini*.ini"))
-            {
-                fi.Delete();
-            }
-            foreach (var fi in dir.EnumerateFiles("BuERes*.dll"))
-            {
-                fi.Delete();
-            }
-            foreach (var fi in dir.EnumerateFiles("BuEUif*.dll"))
-            {
-                fi.Delete();
-            }
+                foreach (var fi in dir.EnumerateFiles("BuEDRV*.dll"))
+                {
+                    fi.Delete();
+                }
+                foreach (var fi in dir.EnumerateFiles("BuEini*.ini"))
+                {
+                    fi.Delete();
+                }
+                foreach (var fi in dir.EnumerateFiles("BuERes*.dll"))
+                {
+                    fi.Delete();
+                }
+                foreach (var fi in dir.EnumerateFiles("BuEUif*.dll"))
+                {
+                    fi.Delete();
+                }
 
-            foreach (var fi in dir.EnumerateFiles("BuEPro*.dll"))
-            {
-                fi.Delete();
+                foreach (var fi in dir.EnumerateFiles("BuEPro*.dll"))
+                {
+                    fi.Delete();
+                }
             }
 
 
             dir = new DirectoryInfo(SystemDirectory + @"\spool\drivers\x64\3");
-            foreach (var fi in dir.EnumerateFiles("BuEDRV*.dll"))
+            if (dir.Exists)
             {
-                fi.Delete();
-            }
-            foreach (var fi in dir.EnumerateFiles("BuEini*.ini"))
-            {
-                fi.Delete();
-            }
-            foreach (var fi in dir.EnumerateFiles("BuERes*.dll"))
-            {
-                fi.Delete();
-            }
-            foreach (var fi in dir.EnumerateFiles("BuEUif*.dll"))
-            {
-                fi.Delete();
+                foreach (var fi in dir.EnumerateFiles("BuEDRV*.dll"))
+                {
+                    fi.Delete();
+                }
+                foreach (var fi in dir.EnumerateFiles("BuEini*.ini"))
+                {
+                    fi.Delete();
+                }
+                foreach (var fi in dir.EnumerateFiles("BuERes*.dll"))
+                {
+                    fi.Delete();
+                }
+                foreach (var fi in dir.EnumerateFiles("BuEUif*.dll"))
+                {
+                    fi.Delete();
+                }
             }
 
 
@@ -164,11 +176,17 @@ namespace BlackIce_14_Cleanup
             File.Delete(SystemDirectory + @"\Tiff32.dll");
 
 
-            File.Delete(SystemDirectory + @"\spool\drivers\x64\Jpeg32.dll");
-            File.Delete(SystemDirectory + @"\spool\drivers\x64\Tiff32.dll");
+            if (Directory.Exists(SystemDirectory + @"\spool\drivers\x64"))
+            {
+                File.Delete(SystemDirectory + @"\spool\drivers\x64\Jpeg32.dll");
+                File.Delete(SystemDirectory + @"\spool\drivers\x64\Tiff32.dll");
+            }
 
-            File.Delete(SystemDirectory + @"\spool\drivers\x64\3\Jpeg32.dll");
-            File.Delete(SystemDirectory + @"\spool\drivers\x64\3\Tiff32.dll");
+            if (Directory.Exists(SystemDirectory + @"\spool\drivers\x64\3"))
+            {
+                File.Delete(SystemDirectory + @"\spool\drivers\x64\3\Jpeg32.dll");
+                File.Delete(SystemDirectory + @"\spool\drivers\x64\3\Tiff32.dll");
+            }
         }
 
         public static void WriteResourceToFile(Assembly targetAssembly, string resourceName, string filepath)
